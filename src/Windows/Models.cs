@@ -51,3 +51,68 @@ internal sealed record LeagueMetrics(
     [property: JsonPropertyName("format_bytes")] Dictionary<string, long> FormatBytes,
     [property: JsonPropertyName("inventory_root")] string InventoryRoot,
     [property: JsonPropertyName("sources")] JsonElement Sources);
+
+/// <summary>
+/// The private service's first output line. Unknown properties are rejected, as for the key
+/// registration.
+/// </summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+internal sealed record ServiceHandshake(
+    [property: JsonPropertyName("format")] string Format,
+    [property: JsonPropertyName("version")] int Version,
+    [property: JsonPropertyName("host")] string Host,
+    [property: JsonPropertyName("port")] int Port,
+    [property: JsonPropertyName("process_id")] int ProcessId);
+
+/// <summary>
+/// The Swarm Agent's readiness line. Unknown properties are rejected, as for the key registration.
+/// </summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+internal sealed record SwarmAgentHandshake(
+    [property: JsonPropertyName("format")] string Format,
+    [property: JsonPropertyName("version")] int Version,
+    [property: JsonPropertyName("protocol")] int Protocol,
+    [property: JsonPropertyName("host")] string Host,
+    [property: JsonPropertyName("port")] int Port,
+    [property: JsonPropertyName("process_id")] int ProcessId,
+    [property: JsonPropertyName("launcher_process_id")] int LauncherProcessId,
+    [property: JsonPropertyName("owner")] bool Owner,
+    [property: JsonPropertyName("member_session")] string MemberSession);
+
+/// <summary>
+/// What the private service is told about a running Swarm Agent; SessionToken is the shared
+/// ipc-token, not the token written to the agent's standard input.
+/// </summary>
+internal sealed record SwarmAgentConnection(
+    string Endpoint,
+    string SessionToken,
+    string MemberSession,
+    int Port,
+    string ModelRoot);
+
+/// <summary>
+/// The service's answer to a folder registration. Unknown properties are rejected, as for the key
+/// registration.
+/// </summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+internal sealed record FolderSelection(
+    [property: JsonPropertyName("selection_id")] string SelectionId,
+    [property: JsonPropertyName("folder")] string Folder);
+
+/// <summary>
+/// A signed update description; UpdateSecurity.Canonical fixes the order in which these members
+/// are signed. Unknown properties are rejected, as for the key registration.
+/// </summary>
+[JsonUnmappedMemberHandling(JsonUnmappedMemberHandling.Disallow)]
+internal sealed record UpdateManifest(
+    [property: JsonPropertyName("update_key_id")] string UpdateKeyId,
+    [property: JsonPropertyName("platform")] string Platform,
+    [property: JsonPropertyName("version")] string Version,
+    [property: JsonPropertyName("build")] int Build,
+    [property: JsonPropertyName("minimum_windows")] string MinimumWindows,
+    [property: JsonPropertyName("download_url")] string DownloadUrl,
+    [property: JsonPropertyName("sha256")] string Sha256,
+    [property: JsonPropertyName("bytes")] long Bytes,
+    [property: JsonPropertyName("published_at")] string PublishedAt,
+    [property: JsonPropertyName("unsigned")] bool Unsigned,
+    [property: JsonPropertyName("release_notes")] string[] ReleaseNotes);

@@ -1,11 +1,94 @@
 using System.IO.Pipes;
 using System.Diagnostics;
+using System.Text.Json;
+using SyriVio.Common.Windows;
 
 namespace SyriVio.Windows;
 
 internal static class Program
 {
   private const string LeaguePipe = "ai.syrivio.local.league.v1";
+
+  [STAThread]
+  private static int Main(string[] arguments)
+  {
+    if (arguments is ["public-key" or "sign", ..]) return DeviceKeyService.Run(arguments);
+    if (arguments is ["common-compute", ..]) return RunCommonCompute(arguments);
+    if (RestartParent(arguments) is int parentId) WaitForRestartParent(parentId);
+    // A running copy that takes the link, or the plain "activate", leaves this copy nothing to do.
+    else if (ForwardLeagueJoin(arguments)) return 0;
+    return Start(arguments);
+  }
+
+  /// <summary>
+  /// Starts the private service and shows the main window until it closes; kept apart from Main
+  /// so that the commands and the hand-over above need no Windows Forms.
+  /// </summary>
+  private static int Start(string[] arguments)
+  {
+    ApplicationConfiguration.Initialize();
+    ServiceController service;
+    try
+    {
+      service = new ServiceController();
+    }
+    catch (Exception error)
+    {
+      MessageBox.Show(SafeStartupError(error), "SyriVio AI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+      return 1;
+    }
+    using (service)
+    {
+      AppLocalePreference.Apply(service.StateDirectory);
+      try
+      {
+        using var startup = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+        service.StartAsync(startup.Token).GetAwaiter().GetResult();
+      }
+      catch (Exception error)
+      {
+        MessageBox.Show(SafeStartupError(error), "SyriVio AI", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        return 1;
+      }
+      using var telemetry = new TelemetryClient(service.StateDirectory);
+      using var form = new MainForm(service, telemetry);
+      var join = LeagueJoinFromArguments(arguments);
+      if (join != null) form.ReceiveLeagueJoin(join);
+      using var closing = new CancellationTokenSource();
+      form.FormClosed += (_, _) => closing.Cancel();
+      _ = Task.Run(() => RunLeaguePipeAsync(form, closing.Token));
+      Application.Run(form);
+    }
+    return 0;
+  }
+
+  /// <summary>
+  /// The compute broker entry for the Swarm Agent: "registration &lt;installation-id&gt;" or
+  /// "admission &lt;installation-id&gt; &lt;body-sha256&gt; &lt;timestamp&gt; &lt;nonce&gt;", each answered
+  /// with one JSON line. As with the device signer, any failure gives exit code 1 and one generic
+  /// line.
+  /// </summary>
+  private static int RunCommonCompute(string[] arguments)
+  {
+    try
+    {
+      CommonComputeProductBridge.AuthorizeCaller();
+      object answer = arguments switch
+      {
+        [_, "registration", var installationId] => CommonComputeProductBridge.Registration(installationId),
+        [_, "admission", var installationId, var bodySha256, var timestamp, var nonce] =>
+          new { signature = CommonComputeProductBridge.SignAdmission(installationId, bodySha256, timestamp, nonce) },
+        _ => throw new ArgumentException("common_compute_request_invalid"),
+      };
+      Console.Out.WriteLine(JsonSerializer.Serialize(answer, HostUtilities.Json));
+      return 0;
+    }
+    catch
+    {
+      Console.Error.WriteLine(AppLocalization.Get("native-windows.program-cs.6f1c0f2a9b3e7d45", "compute broker rejected request"));
+      return 1;
+    }
+  }
 
   private static LeagueJoin? LeagueJoinFromArguments(IEnumerable<string> arguments)
   {

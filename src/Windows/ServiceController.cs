@@ -93,6 +93,23 @@ internal sealed partial class ServiceController : IDisposable {
 			.ConfigureAwait(false);
 	}
 	/// <summary>
+	/// True only for the record RememberTrialDenialAsync writes for this installation. A missing,
+	/// unreadable or malformed record counts as no denial.
+	/// </summary>
+	internal bool TrialPreviouslyDenied() {
+		try {
+			using JsonDocument document = JsonDocument.Parse(
+				PrivateState.ReadBytes(Path.Combine(StateDirectory, "trial-denial.v1.json"), 4096, true));
+			JsonElement root = document.RootElement;
+			return root.EnumerateObject().Count() == 3
+				&& root.GetProperty("format").GetString() == "syrivio-ai-trial-denial-v1"
+				&& root.GetProperty("installation_id").GetString() == InstallationId
+				&& root.GetProperty("error").GetString() is "trial_already_used" or "trial_not_available";
+		}
+		catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException
+			or InvalidOperationException or KeyNotFoundException) { return false; }
+	}
+	/// <summary>
 	/// If no license file exists, a trial may start. A license whose key_id equals the value below
 	/// still counts as eligible. Any other readable license, or a read or parse failure, makes the
 	/// installation ineligible.

@@ -236,6 +236,48 @@ internal sealed partial class TelemetryClient : IDisposable
     private Task ReportPendingUpdateStatusAsync()
         => Task.Run(ReportPendingUpdateStatus);
 
+    /// <summary>
+    /// Reports a pending update once, as installed when it names this version and build and as
+    /// failed otherwise, then removes it. A missing or malformed status sends nothing.
+    /// </summary>
+    private void ReportPendingUpdateStatus()
+    {
+        var path = Path.Combine(_stateDirectory, "updates", "update-status.json");
+        try {
+            string? version;
+            int build;
+            using (var document = JsonDocument.Parse(PrivateState.ReadBytes(path, 4096, true))) {
+                var root = document.RootElement;
+                if (root.GetProperty("kind").GetString() != "syrivio-update-status" || root.GetProperty("schema").GetInt32() != 1
+                    || root.GetProperty("state").GetString() != "pending")
+                    return;
+                version = root.GetProperty("version").GetString();
+                build = root.GetProperty("build").GetInt32();
+            }
+            RecordUpdate("update_install", version == HostUtilities.CurrentVersion && build == HostUtilities.CurrentBuild ? "installed" : "failed");
+            PrivateState.Remove(path, true);
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
+            or InvalidOperationException or KeyNotFoundException or FormatException) {
+        }
+    }
+
+    /// <summary>
+    /// A missing file means enabled, as PreferencePayload reports; an unreadable or malformed one
+    /// means disabled.
+    /// </summary>
+    private static bool LoadPreference(string path)
+    {
+        try {
+            using var document = JsonDocument.Parse(PrivateState.ReadBytes(path, 4096, true));
+            return document.RootElement.GetProperty("schema").GetInt32() == 1 && document.RootElement.GetProperty("enabled").GetBoolean();
+        } catch (FileNotFoundException) {
+            return true;
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException
+            or InvalidOperationException or KeyNotFoundException or FormatException) {
+            return false;
+        }
+    }
+
     private static string PersistentIdentifier(string target)
         => PrivateState.PersistentIdentifierAsync(target, true).GetAwaiter().GetResult();
 

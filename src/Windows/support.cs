@@ -212,6 +212,11 @@ internal static class BuildSecurity
     internal const string UpdatePublicKeyBase64 = "V1P0WgAAapZhs3hTQw6Ohb+IC99uWwwe1i2y4aCRK1Q=";
 }
 
+internal static class ProductStateHealthPolicy
+{
+    internal const int ProbeIntervalMilliseconds = 5000;
+}
+
 internal static partial class HostUtilities
 {
     /// <summary>
