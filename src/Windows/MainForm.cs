@@ -108,11 +108,15 @@ internal sealed class MainForm : Form
             || !Uri.TryCreate(e.Source, UriKind.Absolute, out var source)
             || source.GetLeftPart(UriPartial.Authority) != baseUri.GetLeftPart(UriPartial.Authority))
             return;
+        var request = e.WebMessageAsJson;
+        // WebView2 does not support modal UI, such as the folder dialog, run inside its event
+        // handlers, so the request runs once this handler has returned.
+        await Task.Yield();
         var id = "null";
         string reply;
         try
         {
-            using var document = JsonDocument.Parse(e.WebMessageAsJson);
+            using var document = JsonDocument.Parse(request);
             var root = document.RootElement;
             id = root.GetProperty("id").GetRawText();
             var parameters = root.TryGetProperty("params", out var value) ? value.Clone() : default;
