@@ -21,7 +21,7 @@ namespace SyriVio.Common.Windows
             if (!PrivateStatePolicy.ValidComponent(directory.Name)) throw new PrivateStateCorruptException();
             if (!createIfMissing) return directory.FullName;
             if (!directory.Exists) directory.Create(PrivateLayout(new DirectorySecurity(), true));
-            else Secure(directory, directory.GetAccessControl(AccessControlSections.Owner | AccessControlSections.Access), true);
+            else Secure(directory);
             return directory.FullName;
         }
 
@@ -29,7 +29,7 @@ namespace SyriVio.Common.Windows
         {
             var file = Prepare(path, createIfMissing);
             using var stream = new FileStream(file.FullName, FileMode.Open, FileAccess.Read, FileShare.Read);
-            if (createIfMissing) Secure(file, file.GetAccessControl(AccessControlSections.Owner | AccessControlSections.Access), false);
+            if (createIfMissing) Secure(file);
             // One byte past the maximum is asked for, so an oversized file is caught without
             // reading the rest of it.
             var buffer = new byte[maximum + 1];
@@ -87,8 +87,11 @@ namespace SyriVio.Common.Windows
         /// Invalid throws; Private and RestrictedInheritance stand as they are; the two legacy
         /// layouts are replaced by the private layout.
         /// </summary>
-        private static void Secure(FileSystemInfo item, FileSystemSecurity security, bool directory)
+        private static void Secure(FileSystemInfo item)
         {
+            const AccessControlSections sections = AccessControlSections.Owner | AccessControlSections.Access;
+            var directory = item is DirectoryInfo;
+            FileSystemSecurity security = item is DirectoryInfo folder ? folder.GetAccessControl(sections) : ((FileInfo)item).GetAccessControl(sections);
             var current = WindowsIdentity.GetCurrent().User?.Value ?? string.Empty;
             var owner = security.GetOwner(typeof(SecurityIdentifier))?.Value ?? string.Empty;
             var dacl = new RawSecurityDescriptor(security.GetSecurityDescriptorBinaryForm(), 0).DiscretionaryAcl;
@@ -102,7 +105,7 @@ namespace SyriVio.Common.Windows
                     return;
                 case PrivateStateAclKind.ProtectedLegacy:
                 case PrivateStateAclKind.ApplicationLegacyInheritance:
-                    if (item is DirectoryInfo folder) folder.SetAccessControl(PrivateLayout(new DirectorySecurity(), true));
+                    if (item is DirectoryInfo target) target.SetAccessControl(PrivateLayout(new DirectorySecurity(), true));
                     else ((FileInfo)item).SetAccessControl(PrivateLayout(new FileSecurity(), false));
                     return;
                 default:
