@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -247,7 +248,10 @@ public class StartupTraceTests
     {
         var directory = Directory.CreateTempSubdirectory().FullName;
         var path = Path.Combine(directory, "startup-events.jsonl");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
         StartupTrace.Record(directory, "service_process_started", TimeSpan.FromMilliseconds(1250));
+        CultureInfo.CurrentCulture = culture;
         StartupTrace.Record(directory, "overview_viewer_ready");
         var lines = File.ReadAllLines(path);
         Assert.Equal(2, lines.Length);
@@ -256,6 +260,7 @@ public class StartupTraceTests
             Assert.Equal("service_process_started", first.RootElement.GetProperty("event").GetString());
             Assert.Equal(1250, first.RootElement.GetProperty("elapsed_ms").GetInt64());
             Assert.EndsWith("Z", first.RootElement.GetProperty("at").GetString());
+            Assert.StartsWith(DateTime.UtcNow.ToString("yyyy-", CultureInfo.InvariantCulture), first.RootElement.GetProperty("at").GetString());
         }
         using (var second = JsonDocument.Parse(lines[1]))
             Assert.False(second.RootElement.TryGetProperty("elapsed_ms", out _));

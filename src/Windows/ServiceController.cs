@@ -839,8 +839,9 @@ internal sealed partial class ServiceController : IDisposable {
 	}
 
 	/// <summary>
-	/// Under the lock, a graceful shutdown request is sent first. After 70 seconds the process tree
-	/// is killed and given 2 more seconds. The finally block always resets the process, job, swarm,
+	/// Under the lock, a graceful shutdown request is sent first. After 70 seconds, or at once when
+	/// no handshake gave an address to send it to, the process tree is killed and given 2 more
+	/// seconds. The finally block always resets the process, job, swarm,
 	/// token and base address, even if the process had never started.
 	/// </summary>
 	internal void Stop() {
@@ -848,7 +849,7 @@ internal sealed partial class ServiceController : IDisposable {
 			try {
 				if (process is not null && !process.HasExited) {
 					RequestNativeShutdown();
-					if (!process.WaitForExit(70_000)) {
+					if (!process.WaitForExit(BaseUri is null ? 0 : 70_000)) {
 						process.Kill(true);
 						process.WaitForExit(2_000);
 					}

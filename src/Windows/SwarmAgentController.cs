@@ -324,6 +324,7 @@ internal sealed partial class SwarmAgentController : IDisposable
 		{
 			int attempt;
 			int port;
+			int generation;
 			lock (_gate)
 			{
 				if (_stopping || _port <= 0 || _restartAttempts >= MaximumRestartAttempts)
@@ -333,6 +334,7 @@ internal sealed partial class SwarmAgentController : IDisposable
 				}
 				attempt = ++_restartAttempts;
 				port = _port;
+				generation = _generation;
 			}
 			// Back-off grows 1 s, 2 s, then stays at 3 s; with five attempts the worst case waits
 			// 1+2+3+3+3 = 12 s before giving up.
@@ -340,7 +342,8 @@ internal sealed partial class SwarmAgentController : IDisposable
 				.ConfigureAwait(false);
 			lock (_gate)
 			{
-				if (_stopping)
+				// A Stop, even one followed by a new start, changes the generation.
+				if (_stopping || generation != _generation)
 				{
 					_restartLoopRunning = false;
 					return;
@@ -559,6 +562,7 @@ internal sealed partial class SwarmAgentController : IDisposable
 		lock (_gate)
 		{
 			_stopping = true;
+			_generation++;
 			process = _process;
 			input = _input;
 			port = _port;

@@ -55,6 +55,7 @@ internal sealed partial class TelemetryClient : IDisposable
     private System.Threading.Timer? _heartbeat;
     private DateTimeOffset? _activeSince;
     private bool _started;
+    private Task _lastSend = Task.CompletedTask;
 
     internal TelemetryClient(string stateDirectory)
     {
@@ -201,7 +202,7 @@ internal sealed partial class TelemetryClient : IDisposable
         if (feature is not null) envelope["feature"] = feature;
         if (outcome is not null) envelope["outcome"] = outcome;
         if (diagnostic is not null) envelope["diagnostic"] = diagnostic;
-        _ = SendAsync(HttpMethod.Post, envelope, completion);
+        _lastSend = SendAsync(HttpMethod.Post, envelope, completion);
     }
 
     private static bool ValidDiagnostic(TelemetryDiagnostic? diagnostic)
@@ -290,7 +291,9 @@ internal sealed partial class TelemetryClient : IDisposable
             _heartbeat = null;
             _activeSince = null;
         }
-        // The client is disposed while a send may still be running, and that send then fails.
+        // The last send, which holds the final active interval, is given the client's timeout to
+        // finish before the client is disposed.
+        _lastSend.ContinueWith(_ => { }, TaskScheduler.Default).Wait(_client.Timeout);
         _client.Dispose();
     }
 

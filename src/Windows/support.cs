@@ -52,6 +52,7 @@ internal static class AppLocalePreference
         // generic prefix split, because splitting "zh-tw" would give "zh", which the next branch
         // maps to Simplified.
         if (normalized is "zh-hant"
+            || normalized.StartsWith("zh-hant-", StringComparison.Ordinal)
             || normalized.StartsWith("zh-tw-", StringComparison.Ordinal)
             || normalized is "zh-tw"
             || normalized.StartsWith("zh-hk-", StringComparison.Ordinal)
@@ -63,6 +64,7 @@ internal static class AppLocalePreference
         }
 
         if (normalized is "zh" or "zh-hans"
+            || normalized.StartsWith("zh-hans-", StringComparison.Ordinal)
             || normalized.StartsWith("zh-cn-", StringComparison.Ordinal)
             || normalized is "zh-cn"
             || normalized.StartsWith("zh-sg-", StringComparison.Ordinal)
@@ -90,8 +92,8 @@ internal static class AppLocalePreference
         try
         {
             // The read is capped at 4096 bytes. A missing "locale" property throws
-            // KeyNotFoundException and a non-string value throws from GetString; only the listed
-            // exception types fall back to null.
+            // KeyNotFoundException, and a non-object root or a non-string value throws
+            // InvalidOperationException; only the listed exception types fall back to null.
             using var document = JsonDocument.Parse(PrivateState.ReadBytes(path, 4096, true));
             if (document.RootElement.GetProperty("locale").GetString() is { } value
                 && Normalize(value) is { } locale)
@@ -103,6 +105,7 @@ internal static class AppLocalePreference
             exception is IOException or
             UnauthorizedAccessException or
             JsonException or
+            InvalidOperationException or
             KeyNotFoundException
         )
         {
@@ -325,11 +328,11 @@ internal static partial class HostUtilities
             FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).FileVersion,
             out var version
         )
-            ? version.Revision
+            ? Math.Max(version.Revision, 0)
             : 0;
 
     internal static string IsoTimestamp() =>
-        DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
 
     internal static string SafeFilename(string? suggested, string fallback)
     {
