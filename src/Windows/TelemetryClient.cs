@@ -293,7 +293,7 @@ internal sealed partial class TelemetryClient : IDisposable
         }
         // The last send, which holds the final active interval, is given the client's timeout to
         // finish before the client is disposed.
-        _lastSend.ContinueWith(_ => { }, TaskScheduler.Default).Wait(_client.Timeout);
+        Task.WaitAny([_lastSend], _client.Timeout);
         _client.Dispose();
     }
 
