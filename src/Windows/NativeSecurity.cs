@@ -154,13 +154,13 @@ internal static class NativeSecurity
             throw new InvalidOperationException(AppLocalization.Get("native-windows.native-security-cs.356488d0a038870b", "The device signer path is unavailable.")));
         string root = Path.GetDirectoryName(executable) ??
             throw new InvalidOperationException(AppLocalization.Get("native-windows.native-security-cs.47c3a05fd9d560b8", "The application root is unavailable."));
-        string expectedUpdater = Path.GetFullPath(Path.Combine(
+        string expectedService = Path.GetFullPath(Path.Combine(
             root,
             "runtime",
             "syrivio-service.exe"));
         string parent = ProcessImagePath(ParentProcessId());
         bool authorized = string.Equals(parent, executable, StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(parent, expectedUpdater, StringComparison.OrdinalIgnoreCase);
+            string.Equals(parent, expectedService, StringComparison.OrdinalIgnoreCase);
         // Rejects the parent when its file or any directory up to the application root is a
         // reparse point.
         if (!authorized || HasReparsePoint(parent, root))

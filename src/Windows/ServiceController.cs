@@ -396,17 +396,17 @@ internal sealed partial class ServiceController : IDisposable {
 					"native-windows.service-controller-cs.f8c954d2a865d576",
 					"The selected folder could not be authorized.")
 			);
-		byte[] response_bytes = await response.Content
+		byte[] responseBytes = await response.Content
 			.ReadAsByteArrayAsync(cancellationToken)
 			.ConfigureAwait(false);
-		if (response_bytes.Length == 0 || response_bytes.Length > 16_384)
+		if (responseBytes.Length == 0 || responseBytes.Length > 16_384)
 			throw new InvalidDataException(
 				AppLocalization.Get(
 					"native-windows.service-controller-cs.2306683994bf6b5d",
 					"The selected folder could not be authorized.")
 			);
 		FolderSelection? value = JsonSerializer.Deserialize<FolderSelection>(
-			response_bytes,
+			responseBytes,
 			HostUtilities.Json);
 		return value ?? throw new InvalidDataException(
 			AppLocalization.Get(

@@ -212,9 +212,9 @@ internal sealed partial class SwarmAgentController : IDisposable
 				|| handshake.MemberSession.Any(character =>
 					(character < '0' || character > '9')
 					&& (character < 'a' || character > 'f'))
-				|| requestedPort is int fixedPort2
+				|| requestedPort is int expectedPort
 					&& handshake.Owner
-					&& handshake.Port != fixedPort2)
+					&& handshake.Port != expectedPort)
 			{
 				throw new InvalidDataException(AppLocalization.Get("native-windows.swarm-agent-controller-cs.094d8c6c77e5357b", "The Swarm Agent returned an invalid readiness handshake."));
 			}
