@@ -99,8 +99,7 @@ internal static partial class DeviceKeyService
                 // public-key accepts only --installation-id.
                 if (values.Count != 1) throw new ArgumentException(AppLocalization.Get("native-windows.device-key-service-cs.c01052a35e0f4644", "Invalid device signer request."));
                 using var installationKey = LoadOrCreate(installationId);
-                var registration = PublicRegistration(installationKey);
-                Emit(registration);
+                Emit(PublicRegistration(installationKey));
                 return 0;
             }
             // sign needs exactly the six flags read below; any extra or unknown flag brings the
