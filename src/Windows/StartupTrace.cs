@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace SyriVio.Windows;
 
 /// <summary>
-/// Holds only the trace file name, a 64 KiB size cap and a lock object.
+/// Start-up events, one JSON line each, in a file of the state directory capped at 64 KiB.
 /// </summary>
 internal static class StartupTrace
 {

@@ -46,7 +46,7 @@ internal static class AppLocalePreference
 
         // Underscores become hyphens and case is lowered so "zh_TW" and "ZH-tw" match the same
         // branches; Allowed holds mixed-case "zh-Hans"/"zh-Hant", which are returned explicitly
-        // above rather than via the lookup.
+        // below rather than via the lookup.
         var normalized = value.Trim().Replace('_', '-').ToLowerInvariant();
         // Traditional Chinese regions are checked before the Simplified ones and before the
         // generic prefix split, because splitting "zh-tw" would give "zh", which the next branch
